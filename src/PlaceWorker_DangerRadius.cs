@@ -1,0 +1,31 @@
+/*
+ * During placement, draws a fixed 7-cell ring around the ghost and around each spawned danger
+ * decoy on the current map, so the player can see their areas side by side.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+using Verse;
+
+namespace DecoyDummies
+{
+    public class PlaceWorker_DangerRadius : PlaceWorker
+    {
+        public override void DrawGhost(ThingDef def, IntVec3 center, Rot4 rot, Color ghostCol, Thing thing = null)
+        {
+            // The 7-cell radius is hard-coded here and does not read the def.
+            GenDraw.DrawRadiusRing(center, 7f);
+
+            Map map = Find.CurrentMap;
+            if (map == null) return;
+
+            List<Building> decoyList = map.listerBuildings.allBuildingsColonist;
+            for (int i = 0; i < decoyList.Count; i++)
+            {
+                if (decoyList[i] is Building_DangerDecoy decoy && decoy.Spawned)
+                {
+                    GenDraw.DrawRadiusRing(decoy.Position, 7f);
+                }
+            }
+        }
+    }
+}
