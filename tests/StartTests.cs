@@ -1,10 +1,10 @@
 /*
- * The mod's start: its static constructor applies every Harmony patch under the mod's id.
+ * The mod's start as the game runs it: patches under the mod's id, the bound DefOf, the decoy defs
+ * making their classes with their comp, and a map's DangerFieldGrid.
  */
 using System.Linq;
-using System.Runtime.CompilerServices;
-using DecoyDummies;
 using HarmonyLib;
+using Verse;
 using Xunit;
 
 namespace DecoyDummies.Tests
@@ -12,9 +12,9 @@ namespace DecoyDummies.Tests
     public class StartTests
     {
         [Fact]
-        public void StartAppliesEveryPatchClassUnderTheModId()
+        public void StartAppliesPatchesBindsDefOfAndBuildsTheMap()
         {
-            RuntimeHelpers.RunClassConstructor(typeof(DecoyHarmonyInit).TypeHandle);
+            Map map = TestGame.MapFrom("example/decoys.map");
 
             var patchClasses = typeof(DecoyHarmonyInit).Assembly.GetTypes()
                 .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Any()).ToList();
@@ -25,6 +25,18 @@ namespace DecoyDummies.Tests
                 var target = AccessTools.DeclaredMethod(info.declaringType, info.methodName, info.argumentTypes);
                 Assert.Contains("DecoyDummies.Main", Harmony.GetPatchInfo(target).Owners);
             }
+
+            Assert.Equal(typeof(JobDriver_LoadShellIntoDummy), DecoyDefOf.DecoyDummies_LoadShell.driverClass);
+
+            var decoys = map.listerBuildings.allBuildingsColonist;
+            Assert.Equal(new[] { "Building_AggroDecoy", "Building_BugBaitDecoy", "Building_DangerDecoy", "Building_NoiseDecoy", "Building_WealthDecoy" },
+                decoys.Select(b => b.GetType().Name).OrderBy(n => n));
+            Assert.All(decoys.OfType<Building_DecoyBase>(), d => Assert.NotNull(d.TryGetComp<CompShellHolder>()));
+
+            var danger = decoys.OfType<Building_DangerDecoy>().Single();
+            var grid = DangerFieldGrid.GetFor(map);
+            Assert.True(grid.HasAnyDecoy);
+            Assert.Equal(9000, grid.Grid[map.cellIndices.CellToIndex(danger.Position + new IntVec3(1, 0, 0))]);
         }
     }
 }

@@ -134,7 +134,7 @@ namespace Verse
             wallGrid = new bool[cellIndices.NumGridCells];
             reachability = new Reachability(this);
             pathFinder = new PathFinder(this);
-            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+            foreach (var type in PlayDataLoader.Assemblies.SelectMany(a => a.GetTypes())
                          .Where(t => t.IsSubclassOf(typeof(MapComponent)) && !t.IsAbstract))
                 components.Add((MapComponent)Activator.CreateInstance(type, this));
             Find.Maps.Add(this);

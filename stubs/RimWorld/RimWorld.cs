@@ -67,8 +67,8 @@ namespace RimWorld
         /// <summary>The nearest free standable cell to the given one.</summary>
         public static bool TryFindDropSpotNear(IntVec3 center, Map map, out IntVec3 result, bool allowFogged, bool canRoofPunch, bool allowIndoors)
         {
-            result = GenRadial.CellsAround(center, 10f).FirstOrDefault(c => c.Standable(map) && !map.thingsAt(c).Any());
-            if (result == default && !(center == default && center.Standable(map))) result = IntVec3.Invalid;
+            result = GenRadial.CellsAround(center, 10f).Where(c => c.Standable(map) && !map.thingsAt(c).Any())
+                .DefaultIfEmpty(IntVec3.Invalid).First();
             return result.IsValid;
         }
     }
