@@ -3,7 +3,8 @@
  * Loading sets the def and count, and unloading drops the stack near the decoy and clears the
  * fields. A decoy destroyed with the kill mode detonates its loaded shell through
  * DecoyShellUtility at its last cell. The load menu collects usable shells on the map grouped by
- * def, and the chosen def is passed to DecoyShellUtility, which orders a colonist job.
+ * def, and the chosen def is passed to DecoyShellUtility, which orders a colonist job. The decoy's
+ * two commands open the load menu and the unload confirmation.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -61,6 +62,13 @@ namespace DecoyDummies
                 // itself is passed as the explosion instigator.
                 DecoyShellUtility.DetonateShell(loadedShellDef, parent.PositionHeld, previousMap, parent);
             }
+        }
+
+        public override IEnumerable<Gizmo> CompGetGizmosExtra()
+        {
+            foreach (var gizmo in base.CompGetGizmosExtra()) yield return gizmo;
+            yield return new Command_Action { defaultLabel = "DecoyDummies_CommandLoadShell".Translate(), action = OpenLoadMenu };
+            yield return new Command_Action { defaultLabel = "DecoyDummies_CommandUnloadShell".Translate(), action = OpenUnloadMenu };
         }
 
         public override string CompInspectStringExtra()

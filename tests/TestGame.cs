@@ -29,6 +29,7 @@ namespace DecoyDummies.Tests
 
         public static Map MapFrom(string file)
         {
+            Find.Maps.Clear();
             return MapGenerator.GenerateMap(Path.Combine(ModFolder, file));
         }
     }

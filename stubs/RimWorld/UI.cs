@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Xml.Linq;
 using UnityEngine;
 
 namespace Verse
@@ -88,14 +89,51 @@ namespace Verse
         public virtual void DrawGhost(ThingDef def, IntVec3 center, Rot4 rot, Color ghostCol, Thing thing = null) { }
     }
 
+    public enum LoadSaveMode { Inactive, Saving, LoadingVars }
+
+    /// <summary>Saves a thing's ExposeData to an XML file and loads it back into a new thing of the same def.</summary>
+    public static class Scribe
+    {
+        public static LoadSaveMode mode;
+        internal static XElement node;
+
+        public static void SaveThing(Thing thing, string file)
+        {
+            node = new XElement("thing", new XElement("def", thing.def.defName));
+            mode = LoadSaveMode.Saving;
+            thing.ExposeData();
+            mode = LoadSaveMode.Inactive;
+            node.Save(file);
+        }
+
+        public static Thing LoadThing(string file)
+        {
+            node = XElement.Load(file);
+            var thing = ThingMaker.MakeThing((ThingDef)PlayDataLoader.Named(node.Element("def").Value, typeof(ThingDef)));
+            mode = LoadSaveMode.LoadingVars;
+            thing.ExposeData();
+            mode = LoadSaveMode.Inactive;
+            return thing;
+        }
+    }
+
     public static class Scribe_Defs
     {
-        public static void Look<T>(ref T value, string label) where T : Def { }
+        public static void Look<T>(ref T value, string label) where T : Def
+        {
+            if (Scribe.mode == LoadSaveMode.Saving && value != null) Scribe.node.Add(new XElement(label, value.defName));
+            if (Scribe.mode == LoadSaveMode.LoadingVars) value = (T)PlayDataLoader.Named(Scribe.node.Element(label)?.Value, typeof(T));
+        }
     }
 
     public static class Scribe_Values
     {
-        public static void Look<T>(ref T value, string label) { }
+        public static void Look<T>(ref T value, string label)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving) Scribe.node.Add(new XElement(label, value));
+            if (Scribe.mode == LoadSaveMode.LoadingVars && Scribe.node.Element(label) is XElement saved)
+                value = (T)Convert.ChangeType(saved.Value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 
     public struct Explosion
