@@ -1,5 +1,5 @@
 /*
- * Starts the mod once per test run as the game does (host defs, then this mod folder), and builds
+ * Starts the mod once per test run as the game does (host defs, the CombatExtended stand-in, then this mod folder), and builds
  * maps from text in the stand-in's map format.
  */
 using System;
@@ -17,7 +17,7 @@ namespace DecoyDummies.Tests
 
         static TestGame()
         {
-            PlayDataLoader.LoadAllPlayData(ModFolder);
+            PlayDataLoader.LoadAllPlayData(Path.Combine(ModFolder, "stubs", "CombatExtended"), ModFolder);
         }
 
         private static string FindModFolder()
