@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using Verse;
 using Xunit;
 
@@ -26,6 +27,19 @@ namespace DecoyDummies.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "About", "About.xml"))) dir = dir.Parent;
             return dir.FullName;
         }
+
+        private const string Legend = "legend:\n# Wall\nA DecoyDummies_AggroDecoy\nW DecoyDummies_WealthDecoy\nN DecoyDummies_NoiseDecoy\n"
+            + "B DecoyDummies_BugBaitDecoy\nD DecoyDummies_DangerDecoy\nc Human\nm Human hostile\ng Human hostile gun\nmap:\n";
+
+        /// <summary>A map from rows of cells in the common legend above, the first row the north edge.</summary>
+        public static Map Map(params string[] rows)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, Legend + string.Join("\n", rows));
+            return MapFrom(file);
+        }
+
+        public static T Only<T>(this Map map) where T : Thing => map.listerThings.AllThings.OfType<T>().Single();
 
         public static Map MapFrom(string file)
         {
