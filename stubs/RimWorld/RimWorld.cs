@@ -86,6 +86,19 @@ namespace RimWorld
         }
     }
 
+    public class Designator_Build
+    {
+        private readonly ThingDef entDef;
+        public Designator_Build(ThingDef entDef) { this.entDef = entDef; }
+
+        /// <summary>The placement ghost at a cell: each of the def's place workers draws its part.</summary>
+        public void DrawGhost(IntVec3 center)
+        {
+            foreach (var type in entDef.placeWorkers)
+                ((PlaceWorker)Activator.CreateInstance(type)).DrawGhost(entDef, center, new Rot4(0), UnityEngine.Color.white);
+        }
+    }
+
     public static class InfestationCellFinder
     {
         /// <summary>A positive score for an indoor walkable cell, none outdoors.</summary>
