@@ -2,7 +2,7 @@
  * Holds one kind of mortar shell with a count on a decoy and saves both fields with the game.
  * Loading sets the def and count, and unloading drops the stack near the decoy and clears the
  * fields. A decoy destroyed with the kill mode detonates its loaded shell through
- * DecoyShellUtility at its last cell. The load menu collects usable shells on the map grouped by
+ * DecoyShellUtility at its last cell, and a deconstructed one drops it there. The load menu collects usable shells on the map grouped by
  * def, and the chosen def is passed to DecoyShellUtility, which orders a colonist job. The decoy's
  * two commands open the load menu and the unload confirmation.
  */
@@ -54,13 +54,19 @@ namespace DecoyDummies
         public override void PostDestroy(DestroyMode mode, Map previousMap)
         {
             base.PostDestroy(mode, previousMap);
-            // Only DestroyMode.KillFinalize detonates the shell; other destroy modes such as
-            // deconstruction leave it unexploded.
+            // Only DestroyMode.KillFinalize detonates the shell; deconstruction drops the loaded
+            // stack unexploded at the decoy's last cell.
             if (mode == DestroyMode.KillFinalize && Loaded && previousMap != null)
             {
                 // PositionHeld supplies the decoy's last cell after destruction, and the decoy
                 // itself is passed as the explosion instigator.
                 DecoyShellUtility.DetonateShell(loadedShellDef, parent.PositionHeld, previousMap, parent);
+            }
+            else if (mode == DestroyMode.Deconstruct && Loaded && previousMap != null)
+            {
+                var thing = ThingMaker.MakeThing(loadedShellDef);
+                thing.stackCount = loadedCount;
+                GenPlace.TryPlaceThing(thing, parent.PositionHeld, previousMap, ThingPlaceMode.Near);
             }
         }
 

@@ -80,14 +80,17 @@ namespace DecoyDummies
         {
             if (shellDef == null) return 0f;
 
-            // The first positive radius wins, checked in this order: the vanilla explosive comp,
-            // then the CombatExtended explosive comp, then the CombatExtended detonation
-            // projectile. Zero means none was found.
-            var explosive = shellDef.GetCompProperties<CompProperties_Explosive>();
-            if (explosive != null && explosive.explosiveRadius > 0f)
-                return explosive.explosiveRadius;
-
+            // The first positive radius wins, checked in the order that DetonateShell tries: the
+            // CombatExtended detonation projectile, then the CombatExtended explosive comp, then
+            // the vanilla explosive comp. Zero means none was found.
             EnsureCEReflection();
+
+            if (ceDetonateProjectileField != null && ceDetonateProjectileField.DeclaringType.IsInstanceOfType(shellDef))
+            {
+                var det = ceDetonateProjectileField.GetValue(shellDef) as ThingDef;
+                if (det?.projectile != null && det.projectile.explosionRadius > 0f)
+                    return det.projectile.explosionRadius;
+            }
 
             if (ceExplosivePropsType != null && ceExplosivePropsRadiusField != null)
             {
@@ -101,12 +104,9 @@ namespace DecoyDummies
                 }
             }
 
-            if (ceDetonateProjectileField != null && ceDetonateProjectileField.DeclaringType.IsInstanceOfType(shellDef))
-            {
-                var det = ceDetonateProjectileField.GetValue(shellDef) as ThingDef;
-                if (det?.projectile != null && det.projectile.explosionRadius > 0f)
-                    return det.projectile.explosionRadius;
-            }
+            var explosive = shellDef.GetCompProperties<CompProperties_Explosive>();
+            if (explosive != null && explosive.explosiveRadius > 0f)
+                return explosive.explosiveRadius;
 
             return 0f;
         }

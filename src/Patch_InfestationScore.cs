@@ -1,8 +1,8 @@
 /*
  * Postfix on InfestationCellFinder.GetScoreAt that multiplies positive cell scores by 5 for cells
  * inside a room that holds a bug bait decoy. The set of bait room IDs sits in static fields and is
- * rebuilt at most once per game tick, from the map passed in on that tick's first call. Every
- * later call in the same tick reuses it.
+ * rebuilt at most once per game tick and map, from the map passed in. Every later call for the
+ * same map in the same tick reuses it.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -23,6 +23,7 @@ namespace DecoyDummies
         /// -1 never equals a game tick, so the first call always builds the set.
         /// </summary>
         private static int cachedTick = -1;
+        private static Map cachedMap;
         private static HashSet<int> roomsWithBugBait;
 
         static void Postfix(IntVec3 cell, Map map, ref float __result)
@@ -32,9 +33,10 @@ namespace DecoyDummies
             if (__result <= 0f)
                 return;
 
-            if (cachedTick != Find.TickManager.TicksGame)
+            if (cachedTick != Find.TickManager.TicksGame || cachedMap != map)
             {
                 cachedTick = Find.TickManager.TicksGame;
+                cachedMap = map;
                 roomsWithBugBait = new HashSet<int>();
                 List<Building> all = map.listerBuildings.allBuildingsColonist;
                 for (int i = 0; i < all.Count; i++)

@@ -1,6 +1,7 @@
 /*
  * A loaded decoy's shell detonating when the decoy is killed, in the order of the CombatExtended
- * projectile, the CombatExtended explosive comp and the vanilla comp; and CombatExtended ammo loaded.
+ * projectile, the CombatExtended explosive comp and the vanilla comp, and ringed in that order; a
+ * deconstructed one dropping it; and CombatExtended ammo loaded.
  */
 using System.Collections;
 using System.Linq;
@@ -34,7 +35,7 @@ namespace DecoyDummies.Tests
         }
 
         [Fact]
-        public void KilledLoadedDecoyExplodesItsShellAndDeconstructedDoesNot()
+        public void KilledLoadedDecoyExplodesItsShellAndDeconstructedDropsIt()
         {
             var decoyDef = Decoy.def;
             var explosion = KillLoadedWith("Shell_HighExplosive");
@@ -43,9 +44,11 @@ namespace DecoyDummies.Tests
 
             GenExplosion.Explosions.Clear();
             var decoy = (Building_DecoyBase)GenSpawn.Spawn(ThingMaker.MakeThing(decoyDef), new IntVec3(3, 0, 0), map);
-            decoy.TryGetComp<CompShellHolder>().LoadShell((ThingDef)PlayDataLoader.Named("Shell_HighExplosive", typeof(ThingDef)), 1);
+            var shellDef = (ThingDef)PlayDataLoader.Named("Shell_HighExplosive", typeof(ThingDef));
+            decoy.TryGetComp<CompShellHolder>().LoadShell(shellDef, 2);
             decoy.Destroy(DestroyMode.Deconstruct);
             Assert.Empty(GenExplosion.Explosions);
+            Assert.Equal(2, Assert.Single(map.listerThings.ThingsOfDef(shellDef)).stackCount);
         }
 
         [Fact]
@@ -60,6 +63,10 @@ namespace DecoyDummies.Tests
         [Fact]
         public void CombatExtendedExplosiveCompComesBeforeTheVanillaOne()
         {
+            Decoy.TryGetComp<CompShellHolder>().LoadShell((ThingDef)PlayDataLoader.Named("Ammo_81mmMortar_Frag", typeof(ThingDef)), 1);
+            GenDraw.Rings.Clear();
+            Decoy.DrawExtraSelectionOverlays();
+            Assert.Equal(2.5f, Assert.Single(GenDraw.Rings).radius);
             Assert.Equal(2.5f, KillLoadedWith("Ammo_81mmMortar_Frag").radius);
             Assert.Single(Thrown);
         }
