@@ -2,9 +2,10 @@
  * Holds one kind of mortar shell with a count on a decoy and saves both fields with the game.
  * Loading sets the def and count, and unloading drops the stack near the decoy and clears the
  * fields. A decoy destroyed with the kill mode detonates its loaded shell through
- * DecoyShellUtility at its last cell, and a deconstructed one drops it there. The load menu collects usable shells on the map grouped by
- * def, and the chosen def is passed to DecoyShellUtility, which orders a colonist job. The decoy's
- * two commands open the load menu and the unload confirmation.
+ * DecoyShellUtility at its last cell, and a deconstructed one drops it there. The load menu
+ * collects usable shells on the map grouped by def, and the chosen def is passed to
+ * DecoyShellUtility, which orders a colonist job. The decoy's two commands open the load menu and
+ * the unload confirmation.
  */
 using System.Collections.Generic;
 using System.Linq;
