@@ -32,7 +32,7 @@ namespace DecoyDummies
         public override bool Equals(object obj)
         {
             DangerFieldCustomizer c = obj as DangerFieldCustomizer;
-            return c != null && (object)fieldGrid == (object)c.fieldGrid;
+            return c != null && fieldGrid == c.fieldGrid;
         }
 
         public override int GetHashCode()

@@ -70,10 +70,9 @@ namespace DecoyDummies
                 // Without the comp, the job ends with the shell still carried.
                 if (comp == null) return;
 
-                ThingDef shellDef = carried.def;
                 // One shell of the carried def is recorded, then the carried thing is removed from
                 // the world.
-                comp.LoadShell(shellDef, 1);
+                comp.LoadShell(carried.def, 1);
                 pawn.carryTracker.DestroyCarriedThing();
             };
             finalizeToil.defaultCompleteMode = ToilCompleteMode.Instant;

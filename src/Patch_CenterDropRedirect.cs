@@ -7,7 +7,6 @@
 using HarmonyLib;
 using System.Collections.Generic;
 using RimWorld;
-using Rot4 = Verse.Rot4;
 using Verse;
 using Verse.AI;
 

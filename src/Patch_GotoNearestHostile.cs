@@ -65,7 +65,7 @@ namespace DecoyDummies
                 return true;
 
             // Already adjacent/inside — let vanilla handle the usual melee or ranged response.
-            if (pawn.Position.AdjacentTo8WayOrInside(((Thing)closestDecoy).Position))
+            if (pawn.Position.AdjacentTo8WayOrInside(closestDecoy.Position))
                 return true;
 
             if (!pawn.CanReach(closestDecoy, PathEndMode.Touch, Danger.Deadly))
@@ -74,7 +74,7 @@ namespace DecoyDummies
             // The job expires every 500 ticks, but only while enemies are nearby, and override
             // checks run when it expires. This lets the pawn switch to a real fight instead of
             // walking on.
-            __result = JobMaker.MakeJob(JobDefOf.Goto, (Thing)closestDecoy);
+            __result = JobMaker.MakeJob(JobDefOf.Goto, closestDecoy);
             __result.checkOverrideOnExpire = true;
             __result.expiryInterval = 500;
             __result.expireRequiresEnemiesNearby = true;
