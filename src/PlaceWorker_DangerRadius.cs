@@ -1,6 +1,6 @@
 /*
- * During placement, draws a fixed 7-cell ring around the ghost and around each spawned danger
- * decoy on the current map, so the player can see their areas side by side.
+ * During placement, draws a ring of the danger decoy's avoid radius around the ghost and around
+ * each spawned danger decoy on the current map, so the player can see their areas side by side.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,8 +12,8 @@ namespace DecoyDummies
     {
         public override void DrawGhost(ThingDef def, IntVec3 center, Rot4 rot, Color ghostCol, Thing thing = null)
         {
-            // The 7-cell radius is hard-coded here and does not read the def.
-            GenDraw.DrawRadiusRing(center, 7f);
+            // The radius comes from Building_DangerDecoy.AvoidRadius and does not read the def.
+            GenDraw.DrawRadiusRing(center, Building_DangerDecoy.AvoidRadius);
 
             Map map = Find.CurrentMap;
             if (map == null) return;
@@ -23,7 +23,7 @@ namespace DecoyDummies
             {
                 if (decoyList[i] is Building_DangerDecoy decoy && decoy.Spawned)
                 {
-                    GenDraw.DrawRadiusRing(decoy.Position, 7f);
+                    GenDraw.DrawRadiusRing(decoy.Position, Building_DangerDecoy.AvoidRadius);
                 }
             }
         }
