@@ -25,7 +25,7 @@ namespace DecoyDummies.Tests
 
         private Explosion KillLoadedWith(string shellDefName)
         {
-            Decoy.TryGetComp<CompShellHolder>().LoadShell((ThingDef)PlayDataLoader.Named(shellDefName, typeof(ThingDef)), 1);
+            Decoy.TryGetComp<CompShellHolder>().LoadShell(TestGame.Def(shellDefName), 1);
             var decoy = Decoy;
             decoy.Kill();
             var explosion = Assert.Single(GenExplosion.Explosions);
@@ -44,7 +44,7 @@ namespace DecoyDummies.Tests
 
             GenExplosion.Explosions.Clear();
             var decoy = (Building_DecoyBase)GenSpawn.Spawn(ThingMaker.MakeThing(decoyDef), new IntVec3(3, 0, 0), map);
-            var shellDef = (ThingDef)PlayDataLoader.Named("Shell_HighExplosive", typeof(ThingDef));
+            var shellDef = TestGame.Def("Shell_HighExplosive");
             decoy.TryGetComp<CompShellHolder>().LoadShell(shellDef, 2);
             decoy.Destroy(DestroyMode.Deconstruct);
             Assert.Empty(GenExplosion.Explosions);
@@ -63,7 +63,7 @@ namespace DecoyDummies.Tests
         [Fact]
         public void CombatExtendedExplosiveCompComesBeforeTheVanillaOne()
         {
-            Decoy.TryGetComp<CompShellHolder>().LoadShell((ThingDef)PlayDataLoader.Named("Ammo_81mmMortar_Frag", typeof(ThingDef)), 1);
+            Decoy.TryGetComp<CompShellHolder>().LoadShell(TestGame.Def("Ammo_81mmMortar_Frag"), 1);
             GenDraw.Rings.Clear();
             Decoy.DrawExtraSelectionOverlays();
             Assert.Equal(2.5f, Assert.Single(GenDraw.Rings).radius);
@@ -74,7 +74,7 @@ namespace DecoyDummies.Tests
         [Fact]
         public void ShellWithNoExplosiveDataMakesNoExplosion()
         {
-            Decoy.TryGetComp<CompShellHolder>().LoadShell((ThingDef)PlayDataLoader.Named("Bullet_Shell_HighExplosive", typeof(ThingDef)), 1);
+            Decoy.TryGetComp<CompShellHolder>().LoadShell(TestGame.Def("Bullet_Shell_HighExplosive"), 1);
             Decoy.Kill();
             Assert.Empty(GenExplosion.Explosions);
         }

@@ -12,8 +12,6 @@ namespace DecoyDummies.Tests
 {
     public class FieldTests
     {
-        private static ThingDef Def(string defName) => (ThingDef)PlayDataLoader.Named(defName, typeof(ThingDef));
-
         private static PathRequest Path(Map map, Pawn pawn)
         {
             var request = new PathRequest { pawn = pawn, map = map, start = new IntVec3(0, 0, 0), dest = new IntVec3(14, 0, 0), peMode = PathEndMode.OnCell };
@@ -51,7 +49,7 @@ namespace DecoyDummies.Tests
             var field = DangerFieldGrid.GetFor(map);
             Assert.False(field.HasAnyDecoy);
 
-            var decoy = ThingMaker.MakeThing(Def("DecoyDummies_DangerDecoy"));
+            var decoy = ThingMaker.MakeThing(TestGame.Def("DecoyDummies_DangerDecoy"));
             decoy.SetFaction(Faction.OfPlayer);
             GenSpawn.Spawn(decoy, new IntVec3(3, 0, 0), map);
             Assert.True(field.HasAnyDecoy);
@@ -81,11 +79,11 @@ namespace DecoyDummies.Tests
         {
             var map = TestGame.Map("D....A", "A...W.");
             GenDraw.Rings.Clear();
-            new Designator_Build(Def("DecoyDummies_DangerDecoy")).DrawGhost(new IntVec3(2, 0, 0));
+            new Designator_Build(TestGame.Def("DecoyDummies_DangerDecoy")).DrawGhost(new IntVec3(2, 0, 0));
             Assert.Equal(new[] { (new IntVec3(2, 0, 0), 7f), (new IntVec3(0, 0, 1), 7f) }, GenDraw.Rings.Select(r => (r.center, r.radius)));
 
             GenDraw.Rings.Clear();
-            new Designator_Build(Def("DecoyDummies_AggroDecoy")).DrawGhost(new IntVec3(2, 0, 0));
+            new Designator_Build(TestGame.Def("DecoyDummies_AggroDecoy")).DrawGhost(new IntVec3(2, 0, 0));
             Assert.Equal(new[] { 8f, 8f, 8f }, GenDraw.Rings.Select(r => r.radius));
             Assert.DoesNotContain(GenDraw.Rings, r => r.center == map.Only<Building_WealthDecoy>().Position);
         }

@@ -39,6 +39,8 @@ namespace DecoyDummies.Tests
             return MapFrom(file);
         }
 
+        public static ThingDef Def(string defName) => (ThingDef)PlayDataLoader.Named(defName, typeof(ThingDef));
+
         public static T Only<T>(this Map map) where T : Thing => map.listerThings.AllThings.OfType<T>().Single();
 
         public static Map MapFrom(string file)
